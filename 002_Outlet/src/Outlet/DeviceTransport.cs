@@ -39,10 +39,12 @@ namespace Paired.Outlet
             {
                 Log(String.Format("Transport Start"));
                 if (_tcpClient == null)
-                    _tcpClient = new TCPClient();
+                    _tcpClient = new TCPClient(_host, _port);
+                _tcpClient.ConnectToServer();
                  // set connection status
                 IsConnected = true;
                 ConnectionChanged(IsConnected);
+                _tcpClient.ReceiveDataAsync(DataHandler, () => ConnectionChanged(IsConnected = false));
             }
             catch (Exception e)
             {
@@ -68,6 +70,7 @@ namespace Paired.Outlet
         public override void SendMethod(string message, object[] paramaters)
         {
             Log(String.Format("SEND: {0}", message));
+            _tcpClient.SendData(message);
         }
 
     }

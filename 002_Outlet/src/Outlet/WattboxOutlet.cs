@@ -154,7 +154,7 @@ namespace Paired.Outlet
             {
                 case "reset":
                     Log(string.Format("RESET"));
-                    SendCommandEvent(this, new SendCommandEventArgs(_id, Command, ""));
+                    SendCommandEvent(this, new SendCommandEventArgs(_id, Command, _time.ToString()));
                     break;
                 case "powerstate":
                     SendCommandEvent(this, new SendCommandEventArgs(_id, Command, parameters[0]));
