@@ -48,7 +48,7 @@ namespace Paired
         {
             _information?.Dispose();
             _outlets.ForEach(outlet => outlet.Dispose());
-            _transport.Stop();
+            Disconnect();
         }
 
         private void Send(string line) => _transport.Send(line + "\n", null);
