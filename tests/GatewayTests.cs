@@ -80,11 +80,14 @@ public class GatewayTests : IDisposable
 
         Device("4").SetPropertyValue("resettime", 3);
         Device("4").DeliverCommand("reset", new string[0]);
-        WaitFor(() => !_strip.Outlets[3]);
+        Device("5").DeliverCommand("reset", new string[0]);
+        WaitFor(() => !_strip.Outlets[3] && !_strip.Outlets[4]);
         var off = Stopwatch.StartNew();
         WaitFor(() => _strip.Outlets[3]);
 
         Assert.True(off.Elapsed > TimeSpan.FromSeconds(2.5), "the strip's own delay of 1 s was used");
+        WaitFor(() => _strip.Outlets[4]);
+        Assert.True(off.Elapsed > TimeSpan.FromSeconds(4.5), "the shown reset time of 5 s was not used");
     }
 
     [Fact]
@@ -125,12 +128,42 @@ public class GatewayTests : IDisposable
     }
 
     [Fact]
-    public void StoppingTheStripMarksThePairedDevicesNotConnected()
+    public void StoppingTheStripMarksThePairedDevicesNotConnectedAndConnectingAgainKeepsThem()
     {
+        var added = 0;
+        _gateway.PairedDeviceAdded += (information, device) => added++;
         Connect();
+        var paired = _gateway.PairedDevices.Values.ToArray();
+        var port = _strip.Port;
 
         _strip.Stop();
 
-        WaitFor(() => _gateway.PairedDevices.Values.All(device => !((AExtensionDevice)device).Connected));
+        WaitFor(() => paired.All(device => !((AExtensionDevice)device).Connected));
+        // the strip back on its port after the drop, then the host's own Disconnect: each login keeps the devices
+        var strip = new WattboxStrip(port);
+        strip.Start();
+        try
+        {
+            foreach (var off in new[] { true, false })
+            {
+                if (!off)
+                {
+                    _gateway.Disconnect();
+                    Assert.All(paired, device => Assert.False(((AExtensionDevice)device).Connected));
+                }
+                strip.Outlets[1] = !off;
+                _gateway.Connect();
+                WaitFor(() => Device("2").CommittedValues["powerstate"] is bool on && on != off);
+                Thread.Sleep(500);
+
+                Assert.Equal(paired, _gateway.PairedDevices.Values.ToArray());
+                Assert.Equal(paired.Length, added);
+                Assert.All(paired, device => Assert.True(((AExtensionDevice)device).Connected));
+            }
+        }
+        finally
+        {
+            strip.Stop();
+        }
     }
 }

@@ -120,10 +120,12 @@ namespace Paired
         }
 
         /// <summary>
-        /// Creates and pairs the Information device and one device per outlet, once the strip has answered.
+        /// Creates and pairs the Information device and one device per outlet, once the strip has first answered.
         /// </summary>
         private void Pair()
         {
+            if (_information != null)
+                return;
             _information = new WattboxInformation("info", JsonConvert.SerializeObject(_state));
             AddPairedDevice(new GatewayPairedDeviceInformation(_information.Id, _information.Name, _information.Description,
                 _information.Manufacturer, _information.Model, _information.DeviceType, _information.DeviceSubtype), _information);
@@ -147,7 +149,7 @@ namespace Paired
                     Send(string.Format("!OutletSet={0},{1}", e.Id, bool.Parse(e.Params) ? "ON" : "OFF"));
                     break;
                 case "reset":
-                    // an outlet whose reset time was never set hands on 0: the strip's own delay then applies
+                    // a reset time of 0 leaves the strip's own delay to apply
                     Send(string.Format("!OutletSet={0},RESET", e.Id) + (e.Params == "0" ? "" : "," + e.Params));
                     break;
                 case "outletpowerstatus":

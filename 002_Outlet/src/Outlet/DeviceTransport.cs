@@ -44,7 +44,9 @@ namespace Paired.Outlet
                  // set connection status
                 IsConnected = true;
                 ConnectionChanged(IsConnected);
-                _tcpClient.ReceiveDataAsync(DataHandler, () => ConnectionChanged(IsConnected = false));
+                var client = _tcpClient;
+                // a close that comes after a Stop or a later Start is no longer this connection's
+                _tcpClient.ReceiveDataAsync(DataHandler, () => { if (_tcpClient == client) Stop(); });
             }
             catch (Exception e)
             {
@@ -58,8 +60,11 @@ namespace Paired.Outlet
         public override void Stop()
         {
             Log(String.Format("Transport Stop"));
-            if (_tcpClient != null)
-                _tcpClient.Dispose();
+            var client = _tcpClient;
+            _tcpClient = null;
+            if (client != null)
+                client.Dispose();
+            ConnectionChanged(IsConnected = false);
         }
 
         /// <summary>
@@ -70,7 +75,7 @@ namespace Paired.Outlet
         public override void SendMethod(string message, object[] paramaters)
         {
             Log(String.Format("SEND: {0}", message));
-            _tcpClient.SendData(message);
+            _tcpClient?.SendData(message);
         }
 
     }

@@ -34,7 +34,7 @@ namespace Paired.Outlet
         private readonly int _number;
         private readonly bool _powered;
         private bool _state;
-        private int _time;
+        private int _time = 5;
         private readonly CTimer _powerStateTimer;
 
         /// <summary>
