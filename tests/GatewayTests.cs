@@ -144,16 +144,16 @@ public class GatewayTests : IDisposable
         strip.Start();
         try
         {
-            foreach (var off in new[] { true, false })
+            foreach (var dropped in new[] { true, false })
             {
-                if (!off)
+                if (!dropped)
                 {
                     _gateway.Disconnect();
                     Assert.All(paired, device => Assert.False(((AExtensionDevice)device).Connected));
                 }
-                strip.Outlets[1] = !off;
+                strip.Outlets[1] = !dropped;
                 _gateway.Connect();
-                WaitFor(() => Device("2").CommittedValues["powerstate"] is bool on && on != off);
+                WaitFor(() => Device("2").CommittedValues["powerstate"] is bool on && on == !dropped);
                 Thread.Sleep(500);
 
                 Assert.Equal(paired, _gateway.PairedDevices.Values.ToArray());
