@@ -22,7 +22,7 @@ namespace Information
 
         public WattboxInformation(string id, string currentState)
         {
-            Log(string.Format("WattboxInfo ctor", Array.Empty<object>()));
+            Log("WattboxInfo ctor");
 
 
             Status = JsonConvert.DeserializeObject<WattboxState>(currentState);
@@ -31,15 +31,15 @@ namespace Information
             try
             {
 
-                _properties["titlestate"] = (IPropertyValue)base.CreateProperty<string>(new PropertyDefinition("titlestate", "titlestate", DevicePropertyType.FeedbackString));
-                _properties["deviceicon"] = (IPropertyValue)base.CreateProperty<string>(new PropertyDefinition("deviceicon", "deviceicon", DevicePropertyType.FeedbackString));
-                _properties["model"] = (IPropertyValue)base.CreateProperty<string>(new PropertyDefinition("model", "model", DevicePropertyType.FeedbackString));
-                _properties["firmware"] = (IPropertyValue)base.CreateProperty<string>(new PropertyDefinition("firmware", "firmware", DevicePropertyType.FeedbackString));
-                _properties["outletCount"] = (IPropertyValue)base.CreateProperty<int>(new PropertyDefinition("outletCount", "outletCount", DevicePropertyType.FeedbackInteger));
-                _properties["serviceTag"] = (IPropertyValue)base.CreateProperty<string>(new PropertyDefinition("serviceTag", "serviceTag", DevicePropertyType.FeedbackString));
-                _properties["powerAmp"] = (IPropertyValue)base.CreateProperty<int>(new PropertyDefinition("powerAmp", "powerAmp", DevicePropertyType.FeedbackInteger));
-                _properties["powerWatts"] = (IPropertyValue)base.CreateProperty<int>(new PropertyDefinition("powerWatts", "powerWatts", DevicePropertyType.FeedbackInteger));
-                _properties["powerVoltage"] = (IPropertyValue)base.CreateProperty<int>(new PropertyDefinition("powerVoltage", "powerVoltage", DevicePropertyType.FeedbackInteger));
+                _properties["titlestate"] = base.CreateProperty<string>(new PropertyDefinition("titlestate", "titlestate", DevicePropertyType.FeedbackString));
+                _properties["deviceicon"] = base.CreateProperty<string>(new PropertyDefinition("deviceicon", "deviceicon", DevicePropertyType.FeedbackString));
+                _properties["model"] = base.CreateProperty<string>(new PropertyDefinition("model", "model", DevicePropertyType.FeedbackString));
+                _properties["firmware"] = base.CreateProperty<string>(new PropertyDefinition("firmware", "firmware", DevicePropertyType.FeedbackString));
+                _properties["outletCount"] = base.CreateProperty<int>(new PropertyDefinition("outletCount", "outletCount", DevicePropertyType.FeedbackInteger));
+                _properties["serviceTag"] = base.CreateProperty<string>(new PropertyDefinition("serviceTag", "serviceTag", DevicePropertyType.FeedbackString));
+                _properties["powerAmp"] = base.CreateProperty<int>(new PropertyDefinition("powerAmp", "powerAmp", DevicePropertyType.FeedbackInteger));
+                _properties["powerWatts"] = base.CreateProperty<int>(new PropertyDefinition("powerWatts", "powerWatts", DevicePropertyType.FeedbackInteger));
+                _properties["powerVoltage"] = base.CreateProperty<int>(new PropertyDefinition("powerVoltage", "powerVoltage", DevicePropertyType.FeedbackInteger));
                 
                 
                 ((PropertyValue<string>)_properties["titlestate"]).Value = "Online";
@@ -57,10 +57,7 @@ namespace Information
             }
             catch (Exception ex)
             {
-                ErrorLog.Error("ERR: {0}", new object[]
-                {
-                    ex
-                });
+                ErrorLog.Error("ERR: {0}", ex);
 
             }
         }

@@ -114,7 +114,7 @@ namespace Paired.Outlet
             }
             catch (Exception e)
             {
-                ErrorLog.Error("ERR: {0}", new object[] { e });
+                ErrorLog.Error("ERR: {0}", e);
             }
         }
 
@@ -200,7 +200,7 @@ namespace Paired.Outlet
             }
             catch (Exception e)
             {
-                ErrorLog.Error("SET_PROP_ERR: {0}", new object[]{ e });
+                ErrorLog.Error("SET_PROP_ERR: {0}", e);
                 return new OperationResult(OperationResultCode.Exception);
             }
             return new OperationResult(OperationResultCode.Success);
