@@ -68,11 +68,11 @@ namespace Information
             
             if (!File.Exists(filePath)) // if the UI Definition file is not found, return null
             {
-                base.Log($"ERROR:\u202FUi\u202FDefinition\u202Ffile\u202Fnot\u202Ffound.\u202FPath:\u202F{filePath}");
+                base.Log($"ERROR: Ui Definition file not found. Path: {filePath}");
                 return null;
             }
 
-            if (base.EnableLogging) base.Log($"UI\u202FDefinition\u202Ffile\u202Ffound.\u202FPath:\u202F'{filePath}'");
+            if (base.EnableLogging) base.Log($"UI Definition file found. Path: '{filePath}'");
 
             return File.ReadAllText(filePath, Encoding.UTF8);
         }

@@ -37,7 +37,7 @@ namespace Paired.Outlet
         {
             try
             {
-                Log(String.Format("Transport Start"));
+                Log("Transport Start");
                 if (_tcpClient == null)
                     _tcpClient = new TCPClient(_host, _port);
                 _tcpClient.ConnectToServer();
@@ -59,7 +59,7 @@ namespace Paired.Outlet
         /// </summary>
         public override void Stop()
         {
-            Log(String.Format("Transport Stop"));
+            Log("Transport Stop");
             var client = _tcpClient;
             _tcpClient = null;
             if (client != null)

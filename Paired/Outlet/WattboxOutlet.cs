@@ -108,7 +108,7 @@ namespace Paired.Outlet
                 // get power state
                 if (_powered)
                 {
-                    Log(string.Format("Setting timer for power status"));
+                    Log("Setting timer for power status");
                     _powerStateTimer = new CTimer(UpdatePowerState, null, 1000 + (1000 * _number), 20000);
                 }
             }
@@ -129,13 +129,13 @@ namespace Paired.Outlet
 
             if (!File.Exists(uiDefinitionPath))
             {
-                Log(string.Format("ERROR:\u202FUi\u202FDefinition\u202Ffile\u202Fnot\u202Ffound.\u202FPath:\u202F{0}", uiDefinitionPath));
+                Log(string.Format("ERROR: Ui Definition file not found. Path: {0}", uiDefinitionPath));
                 return null;
             }
             else
             {
                 if (EnableLogging)
-                    Log(string.Format("UI\u202FDefinition\u202Ffile\u202Ffound.\u202FPath:\u202F'{0}'", uiDefinitionPath));
+                    Log(string.Format("UI Definition file found. Path: '{0}'", uiDefinitionPath));
 
                 return File.ReadAllText(uiDefinitionPath, Encoding.UTF8);
             }
@@ -153,7 +153,7 @@ namespace Paired.Outlet
             switch(Command.ToLower())
             {
                 case "reset":
-                    Log(string.Format("RESET"));
+                    Log("RESET");
                     SendCommandEvent(this, new SendCommandEventArgs(_id, Command, _time.ToString()));
                     break;
                 case "powerstate":
@@ -175,7 +175,7 @@ namespace Paired.Outlet
         /// </summary>
         protected override IOperationResult SetDriverPropertyValue<T>(string propertyKey, T value)
         {
-            Log(string.Format("Wattbox: set driver prop"));
+            Log("Wattbox: set driver prop");
             try
             {
                 ((PropertyValue<T>)_properties[propertyKey]).Value = value;
@@ -184,7 +184,7 @@ namespace Paired.Outlet
                     case "powerstate":
                         bool? powerState = value as bool?;
                         if (!powerState.HasValue)
-                            Log(string.Format("The value provided could not be converted to a bool."));
+                            Log("The value provided could not be converted to a bool.");
                         DoCommand("powerstate", new string[] { powerState.ToString() });
                         break;
                     case "resettime":
@@ -194,7 +194,7 @@ namespace Paired.Outlet
                         Commit();
                         break;
                     default:
-                        Log(string.Format("Device: Unhandled property: " + propertyKey));
+                        Log("Device: Unhandled property: " + propertyKey);
                         return new OperationResult(OperationResultCode.Error);
                 }
             }
@@ -213,7 +213,7 @@ namespace Paired.Outlet
         {
             try
             {
-                Log(string.Format("Device: set drvier prop object"));
+                Log("Device: set drvier prop object");
             }
             catch(Exception e)
             {
@@ -275,7 +275,7 @@ namespace Paired.Outlet
         /// </summary>
         public override void Dispose()
         {
-            Log(String.Format("Outlet Dispose"));
+            Log("Outlet Dispose");
             StopUpdateTimer();
             base.Dispose();
         }
