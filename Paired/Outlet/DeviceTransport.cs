@@ -71,8 +71,8 @@ namespace Paired.Outlet
         /// Sends a message to the device.
         /// </summary>
         /// <param name="message">The message to be sent.</param>
-        /// <param name="paramaters">The command parameters.</param>
-        public override void SendMethod(string message, object[] paramaters)
+        /// <param name="parameters">The command parameters.</param>
+        public override void SendMethod(string message, object[] parameters)
         {
             Log(String.Format("SEND: {0}", message));
             _tcpClient?.SendData(message);

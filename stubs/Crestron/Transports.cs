@@ -23,6 +23,6 @@ namespace Crestron.RAD.Common.Transports
 
         public abstract void Stop();
 
-        public abstract void SendMethod(string message, object[] paramaters);
+        public abstract void SendMethod(string message, object[] parameters);
     }
 }
