@@ -35,7 +35,7 @@ namespace Paired.Outlet
         private readonly bool _powered;
         private bool _state;
         private int _time = 5;
-        private readonly CTimer _powerStateTimer;
+        private readonly CTimer _powerStatusTimer;
 
         /// <summary>
         /// Constructor.
@@ -109,7 +109,7 @@ namespace Paired.Outlet
                 if (_powered)
                 {
                     Log("Setting timer for power status");
-                    _powerStateTimer = new CTimer(UpdatePowerState, null, 1000 + (1000 * _number), 20000);
+                    _powerStatusTimer = new CTimer(RequestPowerStatus, null, 1000 + (1000 * _number), 20000);
                 }
             }
             catch (Exception e)
@@ -224,9 +224,9 @@ namespace Paired.Outlet
         }
 
         /// <summary>
-        /// Updates the power state for this outlet
+        /// Asks the strip for this outlet's power status
         /// </summary>
-        private void UpdatePowerState(object userSpecific)
+        private void RequestPowerStatus(object userSpecific)
         {
             SendCommandEvent(this, new SendCommandEventArgs(_id, "OutletPowerStatus", _number.ToString()));
         }
@@ -262,7 +262,7 @@ namespace Paired.Outlet
             Log("Stopping State Update Timer");
             try
             {
-                _powerStateTimer.Stop();
+                _powerStatusTimer.Stop();
             }
             catch (Exception e)
             {
